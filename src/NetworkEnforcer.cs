@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Runtime.Versioning;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 
@@ -19,9 +20,9 @@ namespace ObbeTra.Service;
 public sealed class NetworkEnforcer : IPolicyEnforcer, IDisposable
 {
     // Upstream resolvers handed to the DNS forwarder: the filtered one and the
-    // direct one.
-    private static readonly IPAddress FilteredUpstream = IPAddress.Parse("185.228.168.168");
-    private static readonly IPAddress DirectUpstream = IPAddress.Parse("185.228.168.10");
+    // direct one (settings Dns:FilteredUpstream and Dns:DirectUpstream override them).
+    private const string FilteredUpstream = "185.228.168.168";
+    private const string DirectUpstream = "185.228.168.10";
 
     // Canonical DoH endpoints blocked at the firewall (both address families:
     // browsers happily use either), so browsers can't bypass loopback DNS via DoH.
@@ -63,10 +64,11 @@ public sealed class NetworkEnforcer : IPolicyEnforcer, IDisposable
     private readonly DnsForwarder _forwarder;
     private bool _networkConfigured;
 
-    public NetworkEnforcer(ILogger<NetworkEnforcer> log)
+    public NetworkEnforcer(ILogger<NetworkEnforcer> log, IConfiguration config)
     {
         _log = log;
-        _forwarder = new DnsForwarder(log, FilteredUpstream, DirectUpstream);
+        _forwarder = new DnsForwarder(log, IPAddress.Parse(config["Dns:FilteredUpstream"] ?? FilteredUpstream),
+            IPAddress.Parse(config["Dns:DirectUpstream"] ?? DirectUpstream));
     }
 
     public Task ApplyAsync(DevicePolicy policy, CancellationToken ct)

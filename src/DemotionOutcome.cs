@@ -1,0 +1,9 @@
+namespace ObbeTra.Service;
+
+/// <summary>The verdict of <see cref="AccountPlan.Evaluate"/>.</summary>
+public enum DemotionOutcome
+{
+    ShouldDemote,
+    AlreadyStandard,
+    Unsafe,
+}
