@@ -50,9 +50,10 @@ public static class AppInventory
         return apps.Values.ToList();
     }
 
-    /// <summary>Each running process that is offerable, with its exe name, description and path; the
-    /// process is disposed once the caller moves on.</summary>
-    public static IEnumerable<(Process Process, string Exe, string FriendlyName, string ExePath)> Running()
+    /// <summary>Each running process that is offerable (and whose exe name the filter takes), with its exe
+    /// name, description and path; the process is disposed once the caller moves on.</summary>
+    public static IEnumerable<(Process Process, string Exe, string FriendlyName, string ExePath)> Running(
+        Func<string, bool>? exeFilter = null)
     {
         foreach (var process in Process.GetProcesses())
         {
@@ -62,6 +63,7 @@ public static class AppInventory
                 try { path = process.MainModule?.FileName ?? ""; }
                 catch { path = ""; }   // exited, or not ours to read
                 var exe = Path.GetFileName(path);
+                if (exeFilter is not null && !exeFilter(exe)) continue;
                 var friendlyName = Describe(path);
                 if (IsOfferable(exe, friendlyName, path, Self, CriticalAllowlist, WindowsDirWithSlash))
                     yield return (process, exe, friendlyName, path);

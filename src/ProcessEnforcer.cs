@@ -24,7 +24,7 @@ public sealed class ProcessEnforcer : IPolicyEnforcer
         if (blocked.Count == 0) return Task.CompletedTask;
 
         var names = new HashSet<string>(blocked.Select(WithoutExe), StringComparer.OrdinalIgnoreCase);
-        foreach (var app in AppInventory.Running().Where(a => names.Contains(WithoutExe(a.Exe))))
+        foreach (var app in AppInventory.Running(exe => names.Contains(WithoutExe(exe))))
         {
             try
             {
