@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
@@ -73,9 +72,7 @@ public sealed class JobTests
     public async Task Blocked_app_is_closed_and_the_block_status_pipe_shows_it()
     {
         using var dir = new TempDir();
-        var exe = dir.File("obbetra-test-game");
-        File.Copy("/bin/sleep", exe);
-        using var game = Process.Start(exe, "600");
+        using var game = dir.StartApp("obbetra-test-game");
         var state = new BlockState();
         var enforcer = new ProcessEnforcer(NullLogger<ProcessEnforcer>.Instance, state);
         var status = new BlockStatusPipeServer(state, NullLogger<BlockStatusPipeServer>.Instance);
@@ -123,10 +120,8 @@ public sealed class JobTests
     public async Task Running_apps_are_collected_and_reported_to_observed_apps()
     {
         using var dir = new TempDir();
-        var exe = dir.File("obbetra-test-app");
-        File.Copy("/bin/sleep", exe);
-        using var first = Process.Start(exe, "600");
-        using var second = Process.Start(exe, "600");
+        using var first = dir.StartApp("obbetra-test-app");
+        using var second = dir.StartApp("obbetra-test-app");
         using var api = new LocalApi(_ => (200, "{}"));
         try
         {

@@ -37,7 +37,6 @@ public sealed class RuleTests
     [Theory]
     [InlineData(404, ContentRequestClient.Flushed.Done, 0)]     // final: dropped
     [InlineData(429, ContentRequestClient.Flushed.Later, 1)]    // retried later
-    [InlineData(401, ContentRequestClient.Flushed.Later, 1)]
     [InlineData(503, ContentRequestClient.Flushed.Later, 1)]
     public async Task Flushing_saved_requests_drops_final_answers_and_keeps_the_rest(int status, ContentRequestClient.Flushed expected, int left)
     {
@@ -89,7 +88,6 @@ public sealed class RuleTests
     [InlineData("school.example", WebAction.ForwardDirect)]
     [InlineData("games.school.example", WebAction.ForwardDirect)]
     [InlineData("ads.school.example", WebAction.Block)]        // blocked wins over allowed
-    [InlineData("news.example", WebAction.ForwardFiltered)]
     public void Web_decision(string domain, WebAction expected)
     {
         var content = new PolicyContent

@@ -113,5 +113,12 @@ public sealed class TempDir : IDisposable
 
     public string File(string name) => System.IO.Path.Combine(Path, name);
 
+    /// <summary>Starts a copy of sleep under this exe name.</summary>
+    public System.Diagnostics.Process StartApp(string exe)
+    {
+        if (!System.IO.File.Exists(File(exe))) System.IO.File.Copy("/bin/sleep", File(exe));
+        return System.Diagnostics.Process.Start(File(exe), "600");
+    }
+
     public void Dispose() => Directory.Delete(Path, recursive: true);
 }
