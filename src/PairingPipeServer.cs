@@ -22,7 +22,7 @@ public sealed class PairingPipeServer : LinePipeServer
             ApiBaseUrl = string.IsNullOrWhiteSpace(request.ApiBaseUrl) ? AgentConfig.DefaultApiBaseUrl : request.ApiBaseUrl,
             ChildId = request.ChildId,
             DeviceToken = request.DeviceToken,
-            PollSeconds = request.PollSeconds > 0 ? request.PollSeconds : 60,
+            PollSeconds = request.PollSeconds,   // AgentConfig.Load turns a missing one into 60
         }.Save();
         _log.LogInformation("Paired with child {ChildId}.", request.ChildId);
         return Task.FromResult("""{"outcome":"paired"}""");
