@@ -62,7 +62,9 @@ public sealed class NetworkEnforcer : IPolicyEnforcer, IDisposable
 
     private readonly ILogger<NetworkEnforcer> _log;
     private readonly DnsForwarder _forwarder;
-    private bool _networkConfigured;
+    // Unknown (null) until this run applies or tears down: adapters, rules and policies set
+    // before a restart stay in place, so the first Teardown reverts them.
+    private bool? _networkConfigured;
 
     public NetworkEnforcer(ILogger<NetworkEnforcer> log, IConfiguration config)
     {
@@ -79,7 +81,7 @@ public sealed class NetworkEnforcer : IPolicyEnforcer, IDisposable
 
         PointAdaptersAtLoopback();
 
-        if (!_networkConfigured)
+        if (_networkConfigured != true)
         {
             AddFirewallRules();
             DisableBrowserDoh();
@@ -92,7 +94,7 @@ public sealed class NetworkEnforcer : IPolicyEnforcer, IDisposable
 
     public async Task TeardownAsync(CancellationToken ct)
     {
-        if (_networkConfigured)
+        if (_networkConfigured != false)
         {
             RevertAdapters();
             RemoveFirewallRules();

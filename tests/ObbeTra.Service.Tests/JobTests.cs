@@ -47,10 +47,15 @@ public sealed class JobTests
             ["Dns:FilteredUpstream"] = "127.0.0.4",
             ["Dns:DirectUpstream"] = "127.0.0.5",
         }).Build();
-        using var network = new NetworkEnforcer(NullLogger<NetworkEnforcer>.Instance, settings);
+        var log = new ListLogger<NetworkEnforcer>();
+        using var network = new NetworkEnforcer(log, settings);
         var content = new PolicyContent { Enabled = true, BlockedDomains = ["games.example"], AllowedDomains = ["school.example"] };
         try
         {
+            // After a restart, the first teardown reverts what an earlier run set (netsh fails off Windows).
+            await network.TeardownAsync(default);
+            Assert.Contains(log.Lines, l => l.Contains("firewall delete rule"));
+
             await network.ApplyAsync(new DevicePolicy { ProtectionActive = true, Content = content }, default);
 
             var blocked = await AskDns("www.games.example", DnsMessage.TypeA);
