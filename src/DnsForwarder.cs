@@ -82,15 +82,14 @@ public sealed class DnsForwarder : IDisposable
         try
         {
             var action = WebAction.ForwardDirect;
-            var id = (ushort)1;
-            if (DnsMessage.TryReadQuestion(req.Buffer, out var domain, out id))
+            if (DnsMessage.TryReadQuestion(req.Buffer, out var domain, out var qtype))
             {
                 action = WebFilterDecision.Decide(domain, _policy);
             }
 
             if (action == WebAction.Block)
             {
-                var blocked = DnsMessage.BuildBlockResponse(req.Buffer, id);
+                var blocked = DnsMessage.BuildBlockResponse(req.Buffer, qtype);
                 await server.SendAsync(blocked, blocked.Length, req.RemoteEndPoint);
                 return;
             }
